@@ -252,9 +252,11 @@ else
 
 			public void DoThread( ) {
 				while(true) {
-					foreach( DateTime timestamp in peerTokens.Keys ) {
-						if( timestamp > DateTime.Now.AddMinutes( this.minutes ) ) {
-							peerTokens.Remove( peerTokens[ timestamp ] );
+					lock( peerTokens ) {
+						foreach( DateTime timestamp in new ArrayList( peerTokens.Keys ) ) {
+							if( timestamp < DateTime.Now.AddMinutes( -this.minutes ) ) {
+								peerTokens.Remove( timestamp );
+							}
 						}
 					}
 					Thread.Sleep( 5000 );
