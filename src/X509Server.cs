@@ -265,12 +265,12 @@ else
 		}
 
 		class AuthenticationThread {
-			private Actors.AbstractActor _client;
-			private Org.Mentalis.Security.Certificates.Certificate _signCertificate;
-			private Org.Mentalis.Security.Certificates.Certificate _encCertificate;
+			private AbstractActor _client;
+			private Certificate _signCertificate;
+			private Certificate _encCertificate;
 
-			public AuthenticationThread( ref Actors.AbstractActor client, Org.Mentalis.Security.Certificates.Certificate
-				signCert, Org.Mentalis.Security.Certificates.Certificate encCert ) {
+			public AuthenticationThread( ref AbstractActor client, Certificate
+				signCert, Certificate encCert ) {
 				_client = client;
 				_signCertificate = signCert;
 				_encCertificate = encCert;
